@@ -9,9 +9,9 @@ namespace NCWindowsAgentRepair
     class Program
     {
 
-        public static string DownloadLocation = @"C:\ProgramData\Pelvonex\Installer\";
+        public static string DownloadLocation = Environment.GetEnvironmentVariable("DownloadLocation") ?? @"C:\ProgramData\Pelvonex\Installer\";
         public static string NCentralAgentLocalFile = DownloadLocation + "WindowsAgentSetup.exe";
-        public static string NCentralAgentURL = "https://support.pelvonex.example/download/current/winnt/N-central/WindowsAgentSetup.exe";
+        public static string NCentralAgentURL = Environment.GetEnvironmentVariable("NCentralAgentURL") ?? "https://support.pelvonex.example/download/current/winnt/N-central/WindowsAgentSetup.exe";
         public static string NCActivationKey = "";
 
 
